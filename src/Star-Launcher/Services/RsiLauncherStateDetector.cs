@@ -19,4 +19,10 @@ namespace StarLauncher.Services
         internal AutomationElement ExactLaunchAcknowledgementButton { get; set; }
         internal AutomationElement FallbackLaunchAcknowledgementButton { get; set; }
     }
+
+    public sealed class RsiLauncherStateDetector
+    {
+        public RsiLauncherStateSnapshot Detect(string processName) { throw new System.NotImplementedException("RSI Launcher: RsiLauncherStateDetector"); }
+        public RsiWindowRecoveryStatus RestoreBestWindow(string processName) { throw new System.NotImplementedException("RSI Launcher: RsiLauncherStateDetector"); }
+    }
 }

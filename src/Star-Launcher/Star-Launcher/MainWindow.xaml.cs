@@ -868,7 +868,7 @@ namespace StarLauncher
                 return;
             }
 
-            if (result.Outcome == LaunchOutcome.Success)
+            if (result.Outcome == LaunchOutcome.Completed)
             {
                 StatusText.SetResourceReference(TextBlock.ForegroundProperty, "MutedBrush");
                 StatusText.Text = result.Message;

@@ -335,6 +335,6 @@ namespace StarLauncher.Services
         public KeybindLocationKind Kind { get; set; }
         public string TargetUrl { get; set; }
         public string Error { get; set; }
-        public bool IsValid { get { return Kind != KeybindLocationKind.None; } }
+        public bool IsValid { get { return Kind != KeybindLocationKind.Invalid; } }
     }
 }

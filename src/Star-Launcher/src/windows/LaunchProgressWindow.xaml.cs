@@ -187,7 +187,7 @@ namespace StarLauncher
                 return;
             }
             DetailText.Text = Result.Message;
-            if (Result.Outcome == StarLauncher.Models.LaunchOutcome.Succeeded)
+            if (Result.Outcome == StarLauncher.Models.LaunchOutcome.Completed)
             {
                 OutcomeHeading.Text = "Launch completed";
                 OverallProgress.Value = 100;
@@ -214,7 +214,7 @@ namespace StarLauncher
                 RetryButton.Visibility = Visibility.Visible;
                 RetryExplanation.Text = "Only the failed safe step and remaining steps will run. Completed steps will not be repeated.";
             }
-            else if (Result.Outcome != StarLauncher.Models.LaunchOutcome.Succeeded)
+            else if (Result.Outcome != StarLauncher.Models.LaunchOutcome.Completed)
             {
                 RetryExplanation.Text = "Retry is unavailable because this step may have partially completed. Close this window and review the message before starting another launch.";
             }

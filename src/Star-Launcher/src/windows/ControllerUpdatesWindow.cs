@@ -1,0 +1,10 @@
+using System.Windows;
+using StarLauncher.Models;
+
+namespace StarLauncher
+{
+    public sealed class ControllerUpdatesWindow : Window
+    {
+        public ControllerUpdatesWindow(LaunchProfile profile) { }
+    }
+}

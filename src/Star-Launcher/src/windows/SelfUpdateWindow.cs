@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace StarLauncher
+{
+    public sealed class SelfUpdateWindow : Window
+    {
+    }
+}

@@ -1,0 +1,30 @@
+using System;
+using System.IO;
+using StarLauncher.Services;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace StarLauncher.Tests
+{
+    /// <summary>Points the app-data folder (Mono maps ApplicationData to XDG_CONFIG_HOME) at a temporary folder.</summary>
+    internal static class TestEnvironment
+    {
+        private static readonly string Root = Path.Combine(Path.GetTempPath(), "star-launcher-tests-" + Guid.NewGuid().ToString("N"));
+
+        static TestEnvironment()
+        {
+            Directory.CreateDirectory(Root);
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Root, "config"));
+        }
+
+        /// <summary>An empty app-data folder, and a new empty work folder for the test.</summary>
+        public static string Reset()
+        {
+            foreach (var file in Directory.GetFiles(AppDataPaths.GetCurrentFolder())) File.Delete(file);
+            var work = Path.Combine(Root, Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(work);
+            return work;
+        }
+    }
+}
