@@ -18,6 +18,19 @@ namespace StarLauncher.Tests
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Root, "config"));
         }
 
+        /// <summary>A copy of the repository's stubs/ folder in the work folder, so each test has its own stand-in state.</summary>
+        public static string CopyStubs(string work)
+        {
+            var folder = AppDomain.CurrentDomain.BaseDirectory;
+            while (!Directory.Exists(Path.Combine(folder, "stubs"))) folder = Path.GetDirectoryName(folder.TrimEnd(Path.DirectorySeparatorChar));
+            var copy = Path.Combine(work, "stubs");
+            Directory.CreateDirectory(copy);
+            foreach (var file in Directory.GetFiles(Path.Combine(folder, "stubs")))
+                if (!file.EndsWith(".state.json", StringComparison.Ordinal)) File.Copy(file, Path.Combine(copy, Path.GetFileName(file)));
+            using (var chmod = System.Diagnostics.Process.Start("chmod", "-R +x '" + copy + "'")) chmod.WaitForExit();
+            return copy;
+        }
+
         /// <summary>An empty app-data folder, and a new empty work folder for the test.</summary>
         public static string Reset()
         {

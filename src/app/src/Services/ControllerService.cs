@@ -568,6 +568,15 @@ namespace StarLauncher.Services
 
         private static AutomationElement FindGremlinToggleButton(AutomationElement root)
         {
+            return GremlinToggleSearch.FindGremlinToggleButton(root);
+        }
+
+        // Its own class: the lambdas over UI Automation types below are cached in their class's compiler-generated
+        // closure class, which Mono (the test runtime, without UIAutomationClient) loads for any lambda of that class.
+        private static class GremlinToggleSearch
+        {
+        internal static AutomationElement FindGremlinToggleButton(AutomationElement root)
+        {
             var buttons = root.FindAll(TreeScope.Descendants, new PropertyCondition(AutomationElement.ControlTypeProperty, ControlType.Button));
             foreach (AutomationElement candidate in buttons)
             {
@@ -592,6 +601,7 @@ namespace StarLauncher.Services
 
             if (actionButtons.Count < 4) return null;
             return actionButtons[3];
+        }
         }
 
         private static Process FindProcessByExecutable(string processName, string executable)
