@@ -158,7 +158,7 @@ namespace StarLauncher.Services
             {
                 string json;
                 using (var client = CreateClient())
-                    json = client.DownloadString("https://api.github.com/repos/" + repository + "/releases/latest");
+                    json = client.DownloadString(ReleaseApiBaseAddress() + "repos/" + repository + "/releases/latest");
                 var release = _serializer.DeserializeObject(json) as Dictionary<string, object>;
                 item.AvailableVersion = CleanVersion(GetString(release, "tag_name"));
                 var assetsValue = release != null && release.ContainsKey("assets")
@@ -207,6 +207,12 @@ namespace StarLauncher.Services
                 item.Status = "Check failed: " + ex.Message;
             }
             return item;
+        }
+
+        private static string ReleaseApiBaseAddress()
+        {
+            var configured = System.Configuration.ConfigurationManager.AppSettings["ControllerReleaseApiBaseUrl"];
+            return string.IsNullOrWhiteSpace(configured) ? "https://api.github.com/" : configured.Trim().TrimEnd('/') + "/";
         }
 
         private static WebClient CreateClient()
