@@ -451,7 +451,7 @@ namespace StarLauncher.Services
             return value;
         }
 
-        private static string HashFile(string path)
+        internal static string HashFile(string path)
         {
             using (FileStream stream = File.OpenRead(path))
             using (SHA256 sha = SHA256.Create())

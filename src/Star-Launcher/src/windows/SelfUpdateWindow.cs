@@ -1,8 +1,0 @@
-using System.Windows;
-
-namespace StarLauncher
-{
-    public sealed class SelfUpdateWindow : Window
-    {
-    }
-}
