@@ -12,7 +12,7 @@ namespace StarLauncher.Services
     {
         private readonly RsiLauncherStateDetector _stateDetector = new RsiLauncherStateDetector();
 
-        private static readonly string[] LaunchLabels = { "LAUNCH GAME", "PLAY GAME", "START GAME", "PLAY", "LAUNCH" };
+        internal static readonly string[] LaunchLabels = { "LAUNCH GAME", "PLAY GAME", "START GAME", "PLAY", "LAUNCH" };
 
         public void OpenOrFocus(string executable, Action<string> report)
         {

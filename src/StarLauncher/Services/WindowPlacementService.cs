@@ -22,10 +22,11 @@ namespace StarLauncher.Services
         private struct Rect { public int Left, Top, Right, Bottom; }
 
         [DllImport("user32.dll")] private static extern bool EnumWindows(EnumWindowsProc callback, IntPtr parameter);
-        [DllImport("user32.dll")] private static extern bool IsWindowVisible(IntPtr handle);
-        [DllImport("user32.dll")] private static extern bool IsIconic(IntPtr handle);
+        [DllImport("user32.dll")] internal static extern bool IsWindowVisible(IntPtr handle);
+        [DllImport("user32.dll")] internal static extern bool IsIconic(IntPtr handle);
         [DllImport("user32.dll")] private static extern bool IsZoomed(IntPtr handle);
-        [DllImport("user32.dll")] private static extern bool ShowWindow(IntPtr handle, int command);
+        [DllImport("user32.dll")] internal static extern bool ShowWindow(IntPtr handle, int command);
+        [DllImport("user32.dll")] internal static extern bool SetForegroundWindow(IntPtr handle);
         [DllImport("user32.dll")] private static extern bool MoveWindow(IntPtr handle, int x, int y, int width, int height, bool repaint);
         [DllImport("user32.dll")] private static extern bool GetWindowRect(IntPtr handle, out Rect rect);
         [DllImport("user32.dll")] private static extern uint GetWindowThreadProcessId(IntPtr handle, out uint processId);
@@ -34,7 +35,7 @@ namespace StarLauncher.Services
         /// <summary>The visible top-level windows of a process, or of every process when the name is empty.</summary>
         public HashSet<IntPtr> Snapshot(string processName)
         {
-            return new HashSet<IntPtr>(VisibleTopLevelWindows(processName));
+            return new HashSet<IntPtr>(TopLevelWindows(processName, true));
         }
 
         public bool PlaceNewWindow(string processName, HashSet<IntPtr> snapshot, CapturedWindowPlacement placement, int seconds)
@@ -44,7 +45,7 @@ namespace StarLauncher.Services
             var deadline = DateTime.UtcNow.AddSeconds(seconds);
             while (DateTime.UtcNow < deadline)
             {
-                var window = VisibleTopLevelWindows(processName).FirstOrDefault(handle => !known.Contains(handle));
+                var window = TopLevelWindows(processName, true).FirstOrDefault(handle => !known.Contains(handle));
                 if (window != IntPtr.Zero)
                 {
                     if (IsIconic(window) || IsZoomed(window)) ShowWindow(window, SwRestore);
@@ -84,13 +85,21 @@ namespace StarLauncher.Services
             return true;
         }
 
-        private static List<IntPtr> VisibleTopLevelWindows(string processName)
+        /// <summary>The window's width times its height; 0 when it has no size.</summary>
+        internal static long Area(IntPtr handle)
+        {
+            Rect rect;
+            return GetWindowRect(handle, out rect) ? Math.Max(0L, (long)(rect.Right - rect.Left) * (rect.Bottom - rect.Top)) : 0;
+        }
+
+        /// <summary>The top-level, unowned windows of a process (of every process when the name is empty), visible ones only or all.</summary>
+        internal static List<IntPtr> TopLevelWindows(string processName, bool visibleOnly)
         {
             var names = new Dictionary<uint, string>();
             var windows = new List<IntPtr>();
             EnumWindows((handle, parameter) =>
             {
-                if (!IsWindowVisible(handle) || GetWindow(handle, 4) != IntPtr.Zero) return true;
+                if ((visibleOnly && !IsWindowVisible(handle)) || GetWindow(handle, 4) != IntPtr.Zero) return true;
                 if (!string.IsNullOrWhiteSpace(processName))
                 {
                     uint processId;
