@@ -68,10 +68,7 @@ namespace StarLauncher.Services
 
         public void Save(ControllerToolPaths paths)
         {
-            var temp = _path + ".tmp";
-            File.WriteAllText(temp, _serializer.Serialize(paths ?? new ControllerToolPaths()));
-            if (File.Exists(_path)) File.Replace(temp, _path, null);
-            else File.Move(temp, _path);
+            ProfileStore.Write(_path, _serializer.Serialize(paths ?? new ControllerToolPaths()));
         }
 
         public static void Apply(ControllerToolPaths paths, ControllerPreset preset)

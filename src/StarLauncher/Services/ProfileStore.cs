@@ -131,7 +131,8 @@ namespace StarLauncher.Services
             Write(_preferencesPath, _serializer.Serialize(preferences));
         }
 
-        private static void Write(string path, string json)
+        /// <summary>Writes through a temporary file and File.Replace, as ControllerPresetStore.Save does.</summary>
+        internal static void Write(string path, string json)
         {
             var temp = path + ".tmp";
             File.WriteAllText(temp, json);
