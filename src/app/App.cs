@@ -20,6 +20,7 @@ namespace StarLauncher
             {
                 ShutdownMode = System.Windows.ShutdownMode.OnExplicitShutdown;
                 int helperCode = Services.SelfUpdateInstaller.RunHelper(e.Args);
+                StartupUri = null;
                 Shutdown(helperCode);
                 return;
             }
@@ -34,6 +35,7 @@ namespace StarLauncher
             if (!_ownsSingleInstance || !_ownsLegacySingleInstance)
             {
                 MessageBox.Show("Star-Launcher is already running. Check the taskbar or system tray.", "Star-Launcher", MessageBoxButton.OK, MessageBoxImage.Information);
+                StartupUri = null;
                 Shutdown();
                 return;
             }
