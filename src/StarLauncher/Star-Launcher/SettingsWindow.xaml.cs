@@ -542,7 +542,7 @@ namespace StarLauncher
             controllerTools.GremlinPath = GremlinPath.Text.Trim();
             if (!File.Exists(controllerTools.HidHideCliPath))
             {
-                var colocated = Path.Combine(Path.GetDirectoryName(controllerTools.HidHideClientPath) ?? string.Empty, "HidHideCLI.exe");
+                var colocated = controllerTools.HidHideClientPath.Length == 0 ? string.Empty : Path.Combine(Path.GetDirectoryName(controllerTools.HidHideClientPath) ?? string.Empty, "HidHideCLI.exe");
                 controllerTools.HidHideCliPath = File.Exists(colocated) ? colocated : new ControllerService().DetectHidHide();
             }
             _controllerToolPathStore.Save(controllerTools);
@@ -744,7 +744,7 @@ namespace StarLauncher
             if (File.Exists(VJoyPath.Text.Trim())) configured.Add("vJoy");
             else missing.Add("vJoy");
             var hidClient = HidHidePath.Text.Trim();
-            var hidCli = Path.Combine(Path.GetDirectoryName(hidClient) ?? string.Empty, "HidHideCLI.exe");
+            var hidCli = hidClient.Length == 0 ? string.Empty : Path.Combine(Path.GetDirectoryName(hidClient) ?? string.Empty, "HidHideCLI.exe");
             var storedCli = _controllerToolPathStore.Load().HidHideCliPath;
             if (File.Exists(hidClient) && (File.Exists(hidCli) || File.Exists(storedCli))) configured.Add("HidHide");
             else missing.Add("HidHide");
@@ -1172,7 +1172,7 @@ namespace StarLauncher
             tools.VJoyConfigPath = VJoyPath.Text.Trim();
             tools.HidHideClientPath = HidHidePath.Text.Trim();
             tools.GremlinPath = GremlinPath.Text.Trim();
-            var colocated = Path.Combine(Path.GetDirectoryName(tools.HidHideClientPath) ?? string.Empty, "HidHideCLI.exe");
+            var colocated = tools.HidHideClientPath.Length == 0 ? string.Empty : Path.Combine(Path.GetDirectoryName(tools.HidHideClientPath) ?? string.Empty, "HidHideCLI.exe");
             if (File.Exists(colocated)) tools.HidHideCliPath = colocated;
             _controllerToolPathStore.Save(tools);
             return tools;
@@ -1254,7 +1254,7 @@ namespace StarLauncher
             if (preset == null) { SetControllerActionStatus("Select or create a controller preset first.", true); return null; }
             var tools = _controllerToolPathStore.LoadAndMigrate(_profile, presets);
             tools.VJoyConfigPath = VJoyPath.Text.Trim(); tools.HidHideClientPath = HidHidePath.Text.Trim(); tools.GremlinPath = GremlinPath.Text.Trim();
-            var colocatedCli = Path.Combine(Path.GetDirectoryName(tools.HidHideClientPath) ?? string.Empty, "HidHideCLI.exe");
+            var colocatedCli = tools.HidHideClientPath.Length == 0 ? string.Empty : Path.Combine(Path.GetDirectoryName(tools.HidHideClientPath) ?? string.Empty, "HidHideCLI.exe");
             if (File.Exists(colocatedCli)) tools.HidHideCliPath = colocatedCli;
             _controllerToolPathStore.Save(tools);
             ControllerToolPathStore.Apply(tools, preset);
