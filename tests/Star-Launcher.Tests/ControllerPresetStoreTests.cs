@@ -59,6 +59,18 @@ namespace StarLauncher.Tests
         }
 
         [Fact]
+        public void APresetThatWasNeverCapturedStaysUncapturedAfterSaveAndLoad()
+        {
+            new ControllerPresetStore().Save(new[] { new ControllerPreset { Name = "Default" } });
+
+            var loaded = new ControllerPresetStore().Load().Single();
+
+            Assert.False(loaded.IsVJoyEnabled());
+            Assert.False(loaded.IsHidHideEnabled());
+            Assert.Equal(default(DateTime), loaded.CapturedAt);
+        }
+
+        [Fact]
         public void ADamagedFileLoadsAsNoPresets()
         {
             File.WriteAllText(Path.Combine(AppDataPaths.GetCurrentFolder(), "controller-presets.json"), "{ not json");
