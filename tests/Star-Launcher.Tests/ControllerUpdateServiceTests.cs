@@ -39,22 +39,22 @@ namespace StarLauncher.Tests
             InstallTools();
             using (var server = new LocalServer())
             {
-                server.Add("github/repos/jshafer817/vJoy/releases/latest", Release("v2.7.0", "vJoy-sources-installer.msi", "vJoySetup.exe", "vJoy.msi", "vJoyInstaller.msi", "vJoy.zip"));
-                server.Add("github/repos/WhiteMagic/JoystickGremlin/releases/latest", Release("v2.6.0", "joystick-gremlin.msi"));
+                server.Add("github/repos/jshafer817/vJoy/releases/latest", Release("v2.6.0", "vJoy-sources-installer.msi", "vJoySetup.exe", "vJoy.msi", "vJoyInstaller.msi", "vJoy.zip"));
+                server.Add("github/repos/WhiteMagic/JoystickGremlin/releases/latest", Release("R13.3", "joystick-gremlin.msi"));
                 server.Add("github/repos/nefarius/HidHide/releases/latest", Release("v1.5.0", "HidHide-source.zip", "README.md"));
 
                 var items = new ControllerUpdateService().Check(null);
 
                 var vJoy = items.Single(item => item.Key == "vjoy");
-                Assert.Equal("Update available", vJoy.Status);
-                Assert.True(vJoy.Selected);
+                Assert.Equal("Current", vJoy.Status);
+                Assert.False(vJoy.Selected);
                 Assert.Equal("2.6.0", vJoy.InstalledVersion.Substring(0, 5));
-                Assert.Equal("2.7.0", vJoy.AvailableVersion);
+                Assert.Equal("2.6.0", vJoy.AvailableVersion);
                 Assert.Equal("vJoyInstaller.msi", vJoy.AssetName);
                 Assert.Equal(LocalServer.Address + "files/vJoyInstaller.msi", vJoy.DownloadUrl);
                 var gremlin = items.Single(item => item.Key == "joystickGremlin");
-                Assert.Equal("Current", gremlin.Status);
-                Assert.False(gremlin.Selected);
+                Assert.Equal("Update available", gremlin.Status);
+                Assert.True(gremlin.Selected);
                 var hidHide = items.Single(item => item.Key == "hidhide");
                 Assert.Equal("Manual download only", hidHide.ActionLabel);
                 Assert.Null(hidHide.DownloadUrl);

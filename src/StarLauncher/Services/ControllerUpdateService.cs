@@ -332,7 +332,7 @@ namespace StarLauncher.Services
 
         private static string NumericVersion(string value)
         {
-            var text = new string((value ?? string.Empty).TakeWhile(character => char.IsDigit(character) || character == '.').ToArray());
+            var text = new string((value ?? string.Empty).SkipWhile(character => !char.IsDigit(character)).TakeWhile(character => char.IsDigit(character) || character == '.').ToArray());
             return string.IsNullOrWhiteSpace(text) ? "0.0" : text.Trim('.');
         }
 
