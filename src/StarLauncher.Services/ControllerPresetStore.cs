@@ -38,9 +38,9 @@ namespace StarLauncher.Services
                     if (preset.HidHideApplications == null) preset.HidHideApplications = new List<string>();
                     if (preset.HidHideDevices == null) preset.HidHideDevices = new List<string>();
                     preset.HidHideInverseEnabled = false;
-                    if (preset.VJoyCapturedAt.Year < 2000) preset.VJoyCapturedAt = default(DateTime);
-                    if (preset.HidHideCapturedAt.Year < 2000) preset.HidHideCapturedAt = default(DateTime);
-                    if (preset.CapturedAt.Year < 2000) preset.CapturedAt = default(DateTime);
+                    preset.VJoyCapturedAt = preset.VJoyCapturedAt.Year < 2000 ? default(DateTime) : preset.VJoyCapturedAt.ToLocalTime();
+                    preset.HidHideCapturedAt = preset.HidHideCapturedAt.Year < 2000 ? default(DateTime) : preset.HidHideCapturedAt.ToLocalTime();
+                    preset.CapturedAt = preset.CapturedAt.Year < 2000 ? default(DateTime) : preset.CapturedAt.ToLocalTime();
                     if (preset.VJoyCapturedAt == default(DateTime) && preset.VJoyCommands.Count > 0) preset.VJoyCapturedAt = preset.CapturedAt;
                     if (preset.HidHideCapturedAt == default(DateTime) && preset.CapturedAt != default(DateTime) && (preset.HidHideCloakingEnabled || preset.HidHideApplications.Count > 0 || preset.HidHideDevices.Count > 0)) preset.HidHideCapturedAt = preset.CapturedAt;
                     if (!hasDuringPreparationSettings)

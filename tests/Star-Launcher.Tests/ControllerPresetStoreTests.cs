@@ -59,15 +59,18 @@ namespace StarLauncher.Tests
         }
 
         [Fact]
-        public void APresetThatWasNeverCapturedStaysUncapturedAfterSaveAndLoad()
+        public void CaptureTimesReadBackAsTheSameLocalTimeOrAsNeverCapturedAfterSaveAndLoad()
         {
-            new ControllerPresetStore().Save(new[] { new ControllerPreset { Name = "Default" } });
+            var capturedAt = new DateTime(2024, 3, 1, 18, 13, 0, DateTimeKind.Local);
+            new ControllerPresetStore().Save(new[] { new ControllerPreset { Name = "Default" }, new ControllerPreset { Name = "Captured", VJoyCapturedAt = capturedAt } });
 
-            var loaded = new ControllerPresetStore().Load().Single();
+            var loaded = new ControllerPresetStore().Load();
 
-            Assert.False(loaded.IsVJoyEnabled());
-            Assert.False(loaded.IsHidHideEnabled());
-            Assert.Equal(default(DateTime), loaded.CapturedAt);
+            Assert.False(loaded[1].IsVJoyEnabled());
+            Assert.False(loaded[1].IsHidHideEnabled());
+            Assert.Equal(default(DateTime), loaded[1].CapturedAt);
+            Assert.Equal(capturedAt, loaded[0].VJoyCapturedAt);
+            Assert.Equal(DateTimeKind.Local, loaded[0].VJoyCapturedAt.Kind);
         }
 
         [Fact]
