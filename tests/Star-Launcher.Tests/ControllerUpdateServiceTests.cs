@@ -40,7 +40,7 @@ namespace StarLauncher.Tests
             using (var server = new LocalServer())
             {
                 server.Add("github/repos/jshafer817/vJoy/releases/latest", Release("v2.6.0", "vJoy-sources-installer.msi", "vJoySetup.exe", "vJoy.msi", "vJoyInstaller.msi", "vJoy.zip"));
-                server.Add("github/repos/WhiteMagic/JoystickGremlin/releases/latest", Release("R13.3", "joystick-gremlin.msi"));
+                server.Add("github/repos/WhiteMagic/JoystickGremlin/releases/latest", Release("R14", "joystick-gremlin.msi"));
                 server.Add("github/repos/nefarius/HidHide/releases/latest", Release("v1.5.0", "HidHide-source.zip", "README.md"));
 
                 var items = new ControllerUpdateService().Check(null);

@@ -332,8 +332,8 @@ namespace StarLauncher.Services
 
         private static string NumericVersion(string value)
         {
-            var text = new string((value ?? string.Empty).SkipWhile(character => !char.IsDigit(character)).TakeWhile(character => char.IsDigit(character) || character == '.').ToArray());
-            return string.IsNullOrWhiteSpace(text) ? "0.0" : text.Trim('.');
+            var text = new string((value ?? string.Empty).SkipWhile(character => !char.IsDigit(character)).TakeWhile(character => char.IsDigit(character) || character == '.').ToArray()).Trim('.');
+            return string.IsNullOrWhiteSpace(text) ? "0.0" : text.Contains(".") ? text : text + ".0";
         }
 
         private static string SafeFileName(string value)
