@@ -20,7 +20,6 @@ namespace StarLauncher
             {
                 ShutdownMode = System.Windows.ShutdownMode.OnExplicitShutdown;
                 int helperCode = Services.SelfUpdateInstaller.RunHelper(e.Args);
-                StartupUri = null;
                 Shutdown(helperCode);
                 return;
             }
@@ -35,7 +34,6 @@ namespace StarLauncher
             if (!_ownsSingleInstance || !_ownsLegacySingleInstance)
             {
                 MessageBox.Show("Star-Launcher is already running. Check the taskbar or system tray.", "Star-Launcher", MessageBoxButton.OK, MessageBoxImage.Information);
-                StartupUri = null;
                 Shutdown();
                 return;
             }
@@ -64,6 +62,7 @@ namespace StarLauncher
                         updateComplete ? MessageBoxImage.Information : MessageBoxImage.Warning);
                 }));
             }
+            new MainWindow().Show();
         }
 
         private void SystemParameters_StaticPropertyChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)
