@@ -89,7 +89,7 @@ namespace StarLauncher.Services
                                 var display = CleanPath(Convert.ToString(key.GetValue("DisplayIcon")));
                                 if (File.Exists(display) && executableNames.Contains(Path.GetFileName(display))) paths.Add(display);
                                 var installLocation = Convert.ToString(key.GetValue("InstallLocation"));
-                                if (string.IsNullOrWhiteSpace(installLocation)) continue;
+                                if (string.IsNullOrWhiteSpace(installLocation) || installLocation.IndexOfAny(Path.GetInvalidPathChars()) >= 0) continue;
                                 foreach (var executableName in executableNames)
                                 {
                                     var candidate = Path.Combine(installLocation, executableName);
