@@ -215,7 +215,7 @@ namespace StarLauncher.Services
 
             cancellationToken.ThrowIfCancellationRequested();
             string scriptPath = Path.Combine(Path.GetTempPath(), "Star-Launcher-controller-" + Guid.NewGuid().ToString("N") + ".cmd");
-            var script = new List<string> { "@echo off" };
+            var script = new List<string> { "@echo off", "chcp 65001 >nul" };
             if (preset != null)
             {
                 if (vJoyEnabled && !vJoyAlreadyCorrect)
@@ -822,7 +822,7 @@ namespace StarLauncher.Services
                 new { Command = "--app-list", Name = "apps" },
                 new { Command = "--dev-list", Name = "devices" }
             };
-            var lines = new List<string> { "@echo off", "setlocal" };
+            var lines = new List<string> { "@echo off", "chcp 65001 >nul", "setlocal" };
             foreach (var query in queries)
             {
                 string output = Path.Combine(folder, query.Name + ".txt");
