@@ -66,7 +66,7 @@ namespace StarLauncher.Tests
         }
 
         [Fact]
-        public void DownloadWritesTheAssetAndRefusesAnEmptyOne()
+        public void DownloadWritesTheAssetAndRefusesAnEmptyOrUnsignedOne()
         {
             var installer = Enumerable.Range(0, 70000).Select(value => (byte)value).ToArray();
             var service = new ControllerUpdateService();
@@ -74,10 +74,19 @@ namespace StarLauncher.Tests
             {
                 server.Add("files/vJoyInstaller.msi", installer);
                 server.Add("files/empty.msi", new byte[0]);
+                server.Add("files/HidHideSetup.exe", File.ReadAllBytes(Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "self-signed-installer.exe")));
                 var update = new ControllerToolUpdate { Name = "vJoy", AssetName = "vJoyInstaller.msi", DownloadUrl = LocalServer.Address + "files/vJoyInstaller.msi" };
 
-                var path = service.Download(update, null);
+                // An installer without an Authenticode signature, .msi included, is written but refused before anything runs it.
+                Assert.Equal("The downloaded installer has no readable embedded signature. It was not run.",
+                    Assert.Throws<System.InvalidOperationException>(() => service.Download(update, null)).Message);
 
+                // A tiny program signed with a self-signed certificate that no trusted authority issued.
+                var selfSigned = new ControllerToolUpdate { Name = "HidHide", AssetName = "HidHideSetup.exe", DownloadUrl = LocalServer.Address + "files/HidHideSetup.exe" };
+                Assert.Equal("The downloaded installer has no readable embedded signature. It was not run.",
+                    Assert.Throws<System.InvalidOperationException>(() => service.Download(selfSigned, null)).Message);
+
+                var path = Path.Combine(Path.GetTempPath(), "Star-Launcher", "ControllerUpdates", "vJoyInstaller.msi");
                 Assert.Equal(installer, File.ReadAllBytes(path));
                 string expected;
                 using (var sha = SHA256.Create()) expected = string.Concat(sha.ComputeHash(installer).Select(value => value.ToString("X2")));

@@ -5,10 +5,10 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Reflection;
+using System.Runtime.InteropServices;
 using System.Text.RegularExpressions;
 using System.Web.Script.Serialization;
 using System.Security.Cryptography;
-using System.Security.Cryptography.X509Certificates;
 using StarLauncher.Models;
 
 namespace StarLauncher.Services
@@ -224,18 +224,49 @@ namespace StarLauncher.Services
             return client;
         }
 
+        [DllImport("wintrust.dll")]
+        private static extern int WinVerifyTrust(IntPtr window, ref Guid action, ref TrustData data);
+
+        /// <summary>WINTRUST_FILE_INFO.</summary>
+        [StructLayout(LayoutKind.Sequential)]
+        private struct TrustFileInfo { public int Size; public IntPtr FilePath, File, KnownSubject; }
+
+        /// <summary>WINTRUST_DATA.</summary>
+        [StructLayout(LayoutKind.Sequential)]
+        private struct TrustData
+        {
+            public int Size;
+            public IntPtr PolicyCallbackData, SipClientData;
+            public int UiChoice, RevocationChecks, UnionChoice;
+            public IntPtr FileInfo;
+            public int StateAction;
+            public IntPtr StateData, UrlReference;
+            public int ProvFlags, UiContext;
+            public IntPtr SignatureSettings;
+        }
+
+        /// <summary>Authenticode check of an .exe or .msi: a signature that covers the file as downloaded, from a trusted publisher chain.</summary>
         private static void EnsureSigned(string path)
         {
-            if (string.Equals(Path.GetExtension(path), ".msi", StringComparison.OrdinalIgnoreCase))
-                return;
+            var name = Marshal.StringToHGlobalUni(path);
+            var file = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(TrustFileInfo)));
             try
             {
-                if (X509Certificate.CreateFromSignedFile(path) == null)
+                Marshal.StructureToPtr(new TrustFileInfo { Size = Marshal.SizeOf(typeof(TrustFileInfo)), FilePath = name }, file, false);
+                // WINTRUST_ACTION_GENERIC_VERIFY_V2, WTD_UI_NONE, WTD_CHOICE_FILE.
+                var action = new Guid("00AAC56B-CD44-11d0-8CC2-00C04FC295EE");
+                var data = new TrustData { Size = Marshal.SizeOf(typeof(TrustData)), UiChoice = 2, UnionChoice = 1, FileInfo = file };
+                if (WinVerifyTrust(IntPtr.Zero, ref action, ref data) != 0)
                     throw new InvalidOperationException();
             }
             catch
             {
                 throw new InvalidOperationException("The downloaded installer has no readable embedded signature. It was not run.");
+            }
+            finally
+            {
+                Marshal.FreeHGlobal(file);
+                Marshal.FreeHGlobal(name);
             }
         }
 
