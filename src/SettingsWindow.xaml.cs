@@ -983,7 +983,7 @@ namespace StarLauncher
             }
             finally { _loadingControllerFields = originalTracking; }
         }
-        private void SyncGremlinProfileToSelectedPreset()
+        private void SaveSetupFieldsToSelectedPreset()
         {
             var presets = _controllerPresetStore.Load();
             var preset = SelectedControllerPreset(presets);
@@ -1001,7 +1001,7 @@ namespace StarLauncher
         {
             var selected = ControllerPresetCombo.SelectedIndex < 0 ? string.Empty : Convert.ToString(ControllerPresetCombo.SelectedItem);
             if (string.IsNullOrWhiteSpace(selected)) { SetControllerActionStatus("Select or create a controller preset first.", true); return; }
-            SyncGremlinProfileToSelectedPreset();
+            SaveSetupFieldsToSelectedPreset();
             _controllerPresetDirty = false;
             ControllerPresetCancelCloseButton.Content = "Revert preset changes";
             ControllerPresetSaveStatusText.Text = "Controller preset saved: \"" + selected + "\".";

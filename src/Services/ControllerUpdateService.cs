@@ -169,9 +169,9 @@ namespace StarLauncher.Services
                     candidates.AddRange(assetsValue.Cast<object>().OfType<Dictionary<string, object>>());
 
                 var asset = candidates
-                    .Where(item2 => extensions.Any(extension => GetString(item2, "name").EndsWith(extension, StringComparison.OrdinalIgnoreCase)))
-                    .Where(item2 => !GetString(item2, "name").Contains("source"))
-                    .OrderByDescending(item2 => AssetRank(key, GetString(item2, "name")))
+                    .Where(candidate => extensions.Any(extension => GetString(candidate, "name").EndsWith(extension, StringComparison.OrdinalIgnoreCase)))
+                    .Where(candidate => !GetString(candidate, "name").Contains("source"))
+                    .OrderByDescending(candidate => AssetRank(key, GetString(candidate, "name")))
                     .FirstOrDefault();
                 if (asset == null)
                 {

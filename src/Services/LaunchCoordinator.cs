@@ -57,8 +57,8 @@ namespace StarLauncher.Services
 
             if (!RunStep(plan["preflight"], true, completed, result, stepUpdate, cancellationToken, () =>
             {
-                var issues = _preflight.Check(profile);
-                if (!issues.IsReady) throw new LaunchNeedsAttentionException(string.Join(" • ", issues.Issues));
+                var preflight = _preflight.Check(profile);
+                if (!preflight.IsReady) throw new LaunchNeedsAttentionException(string.Join(" • ", preflight.Issues));
             }, false)) return result;
 
             if (!RunStep(plan["preparation"], profile.PrepareControllers || HasElevatedApplications(profile), completed, result, stepUpdate, cancellationToken, () =>

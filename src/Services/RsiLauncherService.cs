@@ -102,7 +102,7 @@ namespace StarLauncher.Services
             var updateRequested = false;
             var updateConfirmed = false;
             var confirmedAt = DateTime.MinValue;
-            var weakActionWaitReported = false;
+            var updateRunningReported = false;
 
             while (DateTime.UtcNow < deadline)
             {
@@ -164,9 +164,9 @@ namespace StarLauncher.Services
                     {
                         throw new InvalidOperationException("The RSI update was cancelled or stopped before completion. The launcher is ready for user attention.");
                     }
-                    else if (updateConfirmed && !weakActionWaitReported)
+                    else if (updateConfirmed && !updateRunningReported)
                     {
-                        weakActionWaitReported = true;
+                        updateRunningReported = true;
                         report("RSI update is still running. Waiting for Play or Launch to become available...");
                     }
 
