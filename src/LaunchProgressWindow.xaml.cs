@@ -72,23 +72,23 @@ namespace StarLauncher
 
     public partial class LaunchProgressWindow : Window
     {
-        private readonly StarLauncher.Services.LaunchCoordinator _coordinator = new StarLauncher.Services.LaunchCoordinator();
-        private readonly StarLauncher.Models.LaunchProfile _profile;
+        private readonly LaunchCoordinator _coordinator = new LaunchCoordinator();
+        private readonly LaunchProfile _profile;
         private CancellationTokenSource _cancellation;
         private bool _running;
         private bool _closingAllowed;
 
         public ObservableCollection<LaunchStepDisplay> Steps { get; private set; }
-        public StarLauncher.Models.LaunchExecutionResult Result { get; private set; }
+        public LaunchExecutionResult Result { get; private set; }
 
-        public LaunchProgressWindow(StarLauncher.Models.LaunchProfile profile)
+        public LaunchProgressWindow(LaunchProfile profile)
         {
             if (profile == null) throw new ArgumentNullException("profile");
             InitializeComponent();
             SourceInitialized += delegate { ThemeService.ApplyToWindow(this); };
             _profile = profile;
             Steps = new ObservableCollection<LaunchStepDisplay>(
-                _coordinator.GetLaunchPlan(profile).Select(delegate(StarLauncher.Models.LaunchStepPlan plan) { return new LaunchStepDisplay(plan); }));
+                _coordinator.GetLaunchPlan(profile).Select(delegate(LaunchStepPlan plan) { return new LaunchStepDisplay(plan); }));
             DataContext = this;
             ProfileText.Text = "Profile: " + profile.Name;
 
@@ -122,16 +122,16 @@ namespace StarLauncher
                     return _coordinator.ExecuteLaunch(
                         _profile,
                         delegate(string message) { Dispatcher.Invoke(delegate { DetailText.Text = message; }); },
-                        delegate(StarLauncher.Models.LaunchStepUpdate update) { Dispatcher.Invoke(delegate { ApplyStepUpdate(update); }); },
+                        delegate(LaunchStepUpdate update) { Dispatcher.Invoke(delegate { ApplyStepUpdate(update); }); },
                         _cancellation.Token,
                         completed);
                 });
             }
             catch (Exception ex)
             {
-                Result = new StarLauncher.Models.LaunchExecutionResult
+                Result = new LaunchExecutionResult
                 {
-                    Outcome = StarLauncher.Models.LaunchOutcome.Failed,
+                    Outcome = LaunchOutcome.Failed,
                     Message = "Unexpected launch-progress error: " + ex.Message,
                     CanRetrySafely = false
                 };
@@ -153,12 +153,12 @@ namespace StarLauncher
             var completed = new System.Collections.Generic.HashSet<string>(previouslyCompleted ?? Enumerable.Empty<string>(), StringComparer.OrdinalIgnoreCase);
             foreach (var step in Steps)
             {
-                if (completed.Contains(step.Id)) step.Set(StarLauncher.Models.LaunchStepState.Completed, "Already completed; will not be repeated.");
-                else step.Set(StarLauncher.Models.LaunchStepState.Pending, "Waiting...");
+                if (completed.Contains(step.Id)) step.Set(LaunchStepState.Completed, "Already completed; will not be repeated.");
+                else step.Set(LaunchStepState.Pending, "Waiting...");
             }
         }
 
-        private void ApplyStepUpdate(StarLauncher.Models.LaunchStepUpdate update)
+        private void ApplyStepUpdate(LaunchStepUpdate update)
         {
             if (update == null) return;
             if (update.StepId == "complete")
@@ -187,18 +187,18 @@ namespace StarLauncher
                 return;
             }
             DetailText.Text = Result.Message;
-            if (Result.Outcome == StarLauncher.Models.LaunchOutcome.Completed)
+            if (Result.Outcome == LaunchOutcome.Completed)
             {
                 OutcomeHeading.Text = "Launch completed";
                 OverallProgress.Value = 100;
                 CloseButton.Content = "Done";
             }
-            else if (Result.Outcome == StarLauncher.Models.LaunchOutcome.Canceled)
+            else if (Result.Outcome == LaunchOutcome.Canceled)
             {
                 OutcomeHeading.Text = "Launch stopped";
                 CloseButton.Content = "Acknowledge and close";
             }
-            else if (Result.Outcome == StarLauncher.Models.LaunchOutcome.NeedsAttention)
+            else if (Result.Outcome == LaunchOutcome.NeedsAttention)
             {
                 OutcomeHeading.Text = "Launch needs attention";
                 CloseButton.Content = "Acknowledge and close";
@@ -214,7 +214,7 @@ namespace StarLauncher
                 RetryButton.Visibility = Visibility.Visible;
                 RetryExplanation.Text = "Only the failed safe step and remaining steps will run. Completed steps will not be repeated.";
             }
-            else if (Result.Outcome != StarLauncher.Models.LaunchOutcome.Completed)
+            else if (Result.Outcome != LaunchOutcome.Completed)
             {
                 RetryExplanation.Text = "Retry is unavailable because this step may have partially completed. Close this window and review the message before starting another launch.";
             }

@@ -296,7 +296,10 @@ namespace StarLauncher
                 return;
             }
             ApplyProfile(SelectedProfile);
-            { string rememberedName = SelectedProfile != null ? SelectedProfile.Name : null; if (rememberedName != null) _store.SaveLastProfileName(rememberedName); }
+            if (SelectedProfile != null)
+            {
+                _store.SaveLastProfileName(SelectedProfile.Name);
+            }
         }
 
         private void ApplyProfile(LaunchProfile profile)

@@ -7,9 +7,9 @@ namespace StarLauncher
 {
     public partial class PlacementCaptureWindow : Window
     {
-        private readonly StarLauncher.Services.WindowPlacementService _placementService = new StarLauncher.Services.WindowPlacementService();
+        private readonly WindowPlacementService _placementService = new WindowPlacementService();
 
-        public StarLauncher.Models.CapturedWindowPlacement CapturedPlacement { get; private set; }
+        public CapturedWindowPlacement CapturedPlacement { get; private set; }
 
         public PlacementCaptureWindow(string targetName)
         {

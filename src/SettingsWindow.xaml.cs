@@ -78,9 +78,9 @@ namespace StarLauncher
                 _browserChoices.Add(new BrowserChoice { Name = Path.GetFileNameWithoutExtension(browser) + " — " + browser, Path = browser });
             ReferenceBrowserCombo.ItemsSource = _browserChoices;
             WebsiteBrowserCombo.ItemsSource = _browserChoices;
-            var theme = _store.LoadTheme(); _originalTheme = theme;
+            _originalTheme = _store.LoadTheme();
             _originalTextSize = _store.LoadTextSize();
-            ThemeCombo.SelectedIndex = theme == "Light" ? 1 : 0;
+            ThemeCombo.SelectedIndex = _originalTheme == "Light" ? 1 : 0;
             TextSizeCombo.SelectedIndex = _originalTextSize == "Larger" ? 1 : 0;
             ThemeCombo.SelectionChanged += ThemeCombo_SelectionChanged;
             TextSizeCombo.SelectionChanged += TextSizeCombo_SelectionChanged;
@@ -286,9 +286,9 @@ namespace StarLauncher
                         RunAsAdministrator = entry.RunAsAdministrator
                     });
                 GremlinProfilePath.Text = string.Empty;
-                var theme = _store.LoadTheme(); _originalTheme = theme;
+                _originalTheme = _store.LoadTheme();
                 _originalTextSize = _store.LoadTextSize();
-                ThemeCombo.SelectedIndex = theme == "Light" ? 1 : 0;
+                ThemeCombo.SelectedIndex = _originalTheme == "Light" ? 1 : 0;
                 TextSizeCombo.SelectedIndex = _originalTextSize == "Larger" ? 1 : 0;
                 LoadControllerPresets();
                 LoadValues();

@@ -10,7 +10,7 @@ namespace StarLauncher.Services
     public sealed class AppDetectionService
     {
         private static readonly IDictionary<string, string[]> FileNames =
-            new System.Collections.Generic.Dictionary<string, string[]>(System.StringComparer.OrdinalIgnoreCase)
+            new Dictionary<string, string[]>(StringComparer.OrdinalIgnoreCase)
             {
                 ["vjoy"] = new[] { "vJoyConfig.exe" },
                 ["hidhide"] = new[] { "HidHideClient.exe", "HidHideCLI.exe" },
@@ -71,7 +71,7 @@ namespace StarLauncher.Services
 
         private static IEnumerable<string> InstalledApplicationPaths(IEnumerable<string> names)
         {
-            var executableNames = new System.Collections.Generic.HashSet<string>(names, StringComparer.OrdinalIgnoreCase);
+            var executableNames = new HashSet<string>(names, StringComparer.OrdinalIgnoreCase);
             var paths = new List<string>();
             foreach (var hive in new[] { Registry.CurrentUser, Registry.LocalMachine })
             {
@@ -106,7 +106,7 @@ namespace StarLauncher.Services
 
         private static IEnumerable<string> SearchRoots()
         {
-            var roots = new System.Collections.Generic.HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            var roots = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             foreach (var drive in DriveInfo.GetDrives().Where(drive => drive.DriveType == DriveType.Fixed && drive.IsReady))
             {
                 AddRoot(roots, Path.Combine(drive.RootDirectory.FullName, "Program Files"));
@@ -121,7 +121,7 @@ namespace StarLauncher.Services
             return roots;
         }
 
-        private static void AddRoot(System.Collections.Generic.ISet<string> roots, string path)
+        private static void AddRoot(ISet<string> roots, string path)
         {
             if (!string.IsNullOrWhiteSpace(path) && Directory.Exists(path)) roots.Add(path);
         }

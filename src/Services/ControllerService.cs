@@ -101,10 +101,10 @@ namespace StarLauncher.Services
 
         private static List<string> CompareVJoy(ControllerPreset preset)
         {
-            return CompareVJoy(preset, System.Threading.CancellationToken.None);
+            return CompareVJoy(preset, CancellationToken.None);
         }
 
-        private static List<string> CompareVJoy(ControllerPreset preset, System.Threading.CancellationToken cancellationToken)
+        private static List<string> CompareVJoy(ControllerPreset preset, CancellationToken cancellationToken)
         {
             var issues = new List<string>();
             if (!File.Exists(preset.VJoyConfigPath)) issues.Add("vJoyConfig.exe is missing.");
@@ -141,15 +141,15 @@ namespace StarLauncher.Services
 
         public void Apply(ControllerPreset preset, Action<string> report)
         {
-            ApplyCombined(preset, Enumerable.Empty<string>(), report, System.Threading.CancellationToken.None);
+            ApplyCombined(preset, Enumerable.Empty<string>(), report, CancellationToken.None);
         }
 
         public void ApplyCombined(ControllerPreset preset, IEnumerable<string> elevatedApplications, Action<string> report)
         {
-            ApplyCombined(preset, elevatedApplications, report, System.Threading.CancellationToken.None);
+            ApplyCombined(preset, elevatedApplications, report, CancellationToken.None);
         }
 
-        public void ApplyCombined(ControllerPreset preset, IEnumerable<string> elevatedApplications, Action<string> report, System.Threading.CancellationToken cancellationToken)
+        public void ApplyCombined(ControllerPreset preset, IEnumerable<string> elevatedApplications, Action<string> report, CancellationToken cancellationToken)
         {
             bool restoreHidHideClient = preset != null && preset.IsHidHideEnabled() && (preset.ShowHidHideDuringPreparation || Process.GetProcessesByName("HidHideClient").Length > 0);
             try
@@ -165,7 +165,7 @@ namespace StarLauncher.Services
             }
         }
 
-        private void ApplyCombinedCore(ControllerPreset preset, IEnumerable<string> elevatedApplications, Action<string> report, System.Threading.CancellationToken cancellationToken)
+        private void ApplyCombinedCore(ControllerPreset preset, IEnumerable<string> elevatedApplications, Action<string> report, CancellationToken cancellationToken)
         {
             cancellationToken.ThrowIfCancellationRequested();
             var targets = (elevatedApplications ?? Enumerable.Empty<string>()).Where(File.Exists).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
@@ -341,7 +341,7 @@ namespace StarLauncher.Services
             if (process != null && process.MainWindowHandle != IntPtr.Zero) ShowWindow(process.MainWindowHandle, SwMinimize);
         }
 
-        private static void CloseRunningGremlin(Action<string> report, System.Threading.CancellationToken cancellationToken)
+        private static void CloseRunningGremlin(Action<string> report, CancellationToken cancellationToken)
         {
             var existing = Process.GetProcessesByName("joystick_gremlin");
             if (existing.Length == 0) return;
@@ -362,7 +362,7 @@ namespace StarLauncher.Services
             throw new InvalidOperationException("Joystick Gremlin is still running. Close it completely, then launch again.");
         }
 
-        private static GremlinDeviceScanResult WaitForGremlinPhysicalDevices(ControllerPreset preset, DateTime startedAt, int timeoutSeconds, System.Threading.CancellationToken cancellationToken)
+        private static GremlinDeviceScanResult WaitForGremlinPhysicalDevices(ControllerPreset preset, DateTime startedAt, int timeoutSeconds, CancellationToken cancellationToken)
         {
             string log = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Joystick Gremlin", "system.log");
             DateTime deadline = DateTime.UtcNow.AddSeconds(timeoutSeconds);
@@ -408,7 +408,7 @@ namespace StarLauncher.Services
             return sawConclusiveDeviceCount ? GremlinDeviceScanResult.OnlyVirtualDevicesDetected : GremlinDeviceScanResult.Inconclusive;
         }
 
-        private static bool WaitForGremlinUiReady(DateTime startedAt, int timeoutSeconds, System.Threading.CancellationToken cancellationToken)
+        private static bool WaitForGremlinUiReady(DateTime startedAt, int timeoutSeconds, CancellationToken cancellationToken)
         {
             string log = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Joystick Gremlin", "system.log");
             DateTime deadline = DateTime.UtcNow.AddSeconds(timeoutSeconds);
@@ -451,7 +451,7 @@ namespace StarLauncher.Services
             catch { }
         }
 
-        private static bool WaitForVisibleWindow(string processName, int timeoutSeconds, System.Threading.CancellationToken cancellationToken)
+        private static bool WaitForVisibleWindow(string processName, int timeoutSeconds, CancellationToken cancellationToken)
         {
             DateTime deadline = DateTime.UtcNow.AddSeconds(timeoutSeconds);
             while (DateTime.UtcNow < deadline)
@@ -464,7 +464,7 @@ namespace StarLauncher.Services
             return false;
         }
 
-        private static bool TryActivateGremlin(string executable, System.Threading.CancellationToken cancellationToken, out string message)
+        private static bool TryActivateGremlin(string executable, CancellationToken cancellationToken, out string message)
         {
             DateTime deadline = DateTime.UtcNow.AddSeconds(20);
             Process gremlin = null;
@@ -635,9 +635,9 @@ namespace StarLauncher.Services
             return string.Empty;
         }
 
-        private static string Run(string path, string arguments) { return Run(path, arguments, System.Threading.CancellationToken.None); }
+        private static string Run(string path, string arguments) { return Run(path, arguments, CancellationToken.None); }
 
-        private static string Run(string path, string arguments, System.Threading.CancellationToken cancellationToken)
+        private static string Run(string path, string arguments, CancellationToken cancellationToken)
         {
             var psi = new ProcessStartInfo(path, arguments) { UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true, RedirectStandardError = true };
             var process = Process.Start(psi);
@@ -657,10 +657,10 @@ namespace StarLauncher.Services
 
         private static HidHideSnapshot QueryHidHide(string cliPath, string clientPath, bool showClientAfterQuery, bool restoreClientAfterQuery)
         {
-            return QueryHidHide(cliPath, clientPath, showClientAfterQuery, restoreClientAfterQuery, System.Threading.CancellationToken.None);
+            return QueryHidHide(cliPath, clientPath, showClientAfterQuery, restoreClientAfterQuery, CancellationToken.None);
         }
 
-        private static HidHideSnapshot QueryHidHide(string cliPath, string clientPath, bool showClientAfterQuery, bool restoreClientAfterQuery, System.Threading.CancellationToken cancellationToken)
+        private static HidHideSnapshot QueryHidHide(string cliPath, string clientPath, bool showClientAfterQuery, bool restoreClientAfterQuery, CancellationToken cancellationToken)
         {
             if (!File.Exists(cliPath))
                 throw new InvalidOperationException("HidHideCLI.exe was not found.");
@@ -778,7 +778,7 @@ namespace StarLauncher.Services
             catch { }
         }
 
-        private static bool TryQueryHidHideNormally(string cliPath, System.Threading.CancellationToken cancellationToken, out HidHideSnapshot snapshot, out string failure)
+        private static bool TryQueryHidHideNormally(string cliPath, CancellationToken cancellationToken, out HidHideSnapshot snapshot, out string failure)
         {
             snapshot = null;
             failure = string.Empty;
@@ -811,7 +811,7 @@ namespace StarLauncher.Services
             }
         }
 
-        private static HidHideSnapshot QueryHidHideElevated(string cliPath, System.Threading.CancellationToken cancellationToken)
+        private static HidHideSnapshot QueryHidHideElevated(string cliPath, CancellationToken cancellationToken)
         {
             string folder = Path.Combine(Path.GetTempPath(), "Star-Launcher", "HidHideQuery-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(folder);
@@ -863,10 +863,10 @@ namespace StarLauncher.Services
 
         private static CommandResult RunDetailed(string path, string arguments, int timeout)
         {
-            return RunDetailed(path, arguments, timeout, System.Threading.CancellationToken.None);
+            return RunDetailed(path, arguments, timeout, CancellationToken.None);
         }
 
-        private static CommandResult RunDetailed(string path, string arguments, int timeout, System.Threading.CancellationToken cancellationToken)
+        private static CommandResult RunDetailed(string path, string arguments, int timeout, CancellationToken cancellationToken)
         {
             var psi = new ProcessStartInfo(path, arguments) { UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true, RedirectStandardError = true };
             var process = Process.Start(psi);
@@ -929,7 +929,7 @@ namespace StarLauncher.Services
         private static bool Contains(IEnumerable<string> values, string target) { string normalizedTarget=NormalizePath(target); return values.Any(value => string.Equals(NormalizePath(value), normalizedTarget, StringComparison.OrdinalIgnoreCase)); }
         private static string NormalizePath(string value) { if(string.IsNullOrWhiteSpace(value)) return string.Empty; try{ return Path.GetFullPath(value.Trim().Trim('"')).TrimEnd(Path.DirectorySeparatorChar,Path.AltDirectorySeparatorChar);}catch{ return value.Trim().Trim('"'); } }
         private static string[] ReadSharedLines(string path) { using(var stream=new FileStream(path,FileMode.Open,FileAccess.Read,FileShare.ReadWrite|FileShare.Delete)) using(var reader=new StreamReader(stream)) { var lines=new List<string>(); string line; while((line=reader.ReadLine())!=null) lines.Add(line); return lines.ToArray(); } }
-        private static void WaitForExit(Process process, int timeoutMilliseconds, System.Threading.CancellationToken cancellationToken, string operation)
+        private static void WaitForExit(Process process, int timeoutMilliseconds, CancellationToken cancellationToken, string operation)
         {
             DateTime deadline = DateTime.UtcNow.AddMilliseconds(timeoutMilliseconds);
             while (!process.HasExited && DateTime.UtcNow < deadline)
@@ -946,7 +946,7 @@ namespace StarLauncher.Services
             try { process.Kill(); } catch { }
             throw new TimeoutException(operation + " did not finish within " + Math.Max(1, timeoutMilliseconds / 1000) + " seconds.");
         }
-        private static void Delay(int milliseconds, System.Threading.CancellationToken cancellationToken)
+        private static void Delay(int milliseconds, CancellationToken cancellationToken)
         {
             if (cancellationToken.WaitHandle.WaitOne(milliseconds)) cancellationToken.ThrowIfCancellationRequested();
         }
