@@ -575,33 +575,33 @@ namespace StarLauncher.Services
         // closure class, which Mono (the test runtime, without UIAutomationClient) loads for any lambda of that class.
         private static class GremlinToggleSearch
         {
-        internal static AutomationElement FindGremlinToggleButton(AutomationElement root)
-        {
-            var buttons = root.FindAll(TreeScope.Descendants, new PropertyCondition(AutomationElement.ControlTypeProperty, ControlType.Button));
-            foreach (AutomationElement candidate in buttons)
+            internal static AutomationElement FindGremlinToggleButton(AutomationElement root)
             {
-                string text = string.Join(" ", new[] { candidate.Current.Name, candidate.Current.HelpText, candidate.Current.AutomationId }.Where(value => !string.IsNullOrWhiteSpace(value)));
-                if (text.IndexOf("Toggle Gremlin", StringComparison.OrdinalIgnoreCase) >= 0 || (text.IndexOf("Gremlin", StringComparison.OrdinalIgnoreCase) >= 0 && text.IndexOf("Toggle", StringComparison.OrdinalIgnoreCase) >= 0)) return candidate;
-            }
-
-            // Geometric fallback: take the fourth button of the compact action
-            // strip near the top left of the window. The caller still requires
-            // a toggle or invoke pattern before pressing it.
-            var rootBounds = root.Current.BoundingRectangle;
-            var actionButtons = buttons.Cast<AutomationElement>()
-                .Where(candidate =>
+                var buttons = root.FindAll(TreeScope.Descendants, new PropertyCondition(AutomationElement.ControlTypeProperty, ControlType.Button));
+                foreach (AutomationElement candidate in buttons)
                 {
-                    var bounds = candidate.Current.BoundingRectangle;
-                    return !bounds.IsEmpty && bounds.Width > 15 && bounds.Width < 110 && bounds.Height > 15 && bounds.Height < 90 &&
-                        bounds.X >= rootBounds.X && bounds.X < rootBounds.X + Math.Min(650, rootBounds.Width * 0.65) &&
-                        bounds.Y >= rootBounds.Y + 35 && bounds.Y < rootBounds.Y + 175;
-                })
-                .OrderBy(candidate => candidate.Current.BoundingRectangle.X)
-                .ToList();
+                    string text = string.Join(" ", new[] { candidate.Current.Name, candidate.Current.HelpText, candidate.Current.AutomationId }.Where(value => !string.IsNullOrWhiteSpace(value)));
+                    if (text.IndexOf("Toggle Gremlin", StringComparison.OrdinalIgnoreCase) >= 0 || (text.IndexOf("Gremlin", StringComparison.OrdinalIgnoreCase) >= 0 && text.IndexOf("Toggle", StringComparison.OrdinalIgnoreCase) >= 0)) return candidate;
+                }
 
-            if (actionButtons.Count < 4) return null;
-            return actionButtons[3];
-        }
+                // Geometric fallback: take the fourth button of the compact action
+                // strip near the top left of the window. The caller still requires
+                // a toggle or invoke pattern before pressing it.
+                var rootBounds = root.Current.BoundingRectangle;
+                var actionButtons = buttons.Cast<AutomationElement>()
+                    .Where(candidate =>
+                    {
+                        var bounds = candidate.Current.BoundingRectangle;
+                        return !bounds.IsEmpty && bounds.Width > 15 && bounds.Width < 110 && bounds.Height > 15 && bounds.Height < 90 &&
+                            bounds.X >= rootBounds.X && bounds.X < rootBounds.X + Math.Min(650, rootBounds.Width * 0.65) &&
+                            bounds.Y >= rootBounds.Y + 35 && bounds.Y < rootBounds.Y + 175;
+                    })
+                    .OrderBy(candidate => candidate.Current.BoundingRectangle.X)
+                    .ToList();
+
+                if (actionButtons.Count < 4) return null;
+                return actionButtons[3];
+            }
         }
 
         private static Process FindProcessByExecutable(string processName, string executable)
