@@ -146,8 +146,8 @@ namespace StarLauncher.Services
             {
                 cancellationToken.ThrowIfCancellationRequested();
                 action();
-                cancellationToken.ThrowIfCancellationRequested();
                 completed.Add(plan.Id);
+                cancellationToken.ThrowIfCancellationRequested();
                 Update(update, plan, LaunchStepState.Completed, "Completed.");
                 return true;
             }

@@ -101,6 +101,22 @@ namespace StarLauncher.Tests
         }
 
         [Fact]
+        public void AStepThatFinishesAfterAStopCountsAsCompleted()
+        {
+            var profile = ProgramsAndLinksProfile();
+            var coordinator = new LaunchCoordinator();
+            var stop = new CancellationTokenSource();
+            var stopped = coordinator.ExecuteLaunch(profile, message => { if (message == "Started Tobii.") stop.Cancel(); }, null, stop.Token, null);
+
+            Assert.Equal(LaunchOutcome.Canceled, stopped.Outcome);
+            Assert.Contains("applications", stopped.CompletedStepIds);
+
+            var updates = new List<LaunchStepUpdate>();
+            coordinator.ExecuteLaunch(profile, null, updates.Add, CancellationToken.None, stopped.CompletedStepIds);
+            Assert.Equal("Already completed; not repeated.", updates.Single(u => u.StepId == "applications").Message);
+        }
+
+        [Fact]
         public void SingleItemsOpenAsTheMainWindowAsksForThem()
         {
             var profile = ProgramsAndLinksProfile();
