@@ -55,7 +55,7 @@ namespace StarLauncher.Services
                 }
                 return presets;
             }
-            catch { return new List<ControllerPreset>(); }
+            catch { ProfileStore.UnreadableFiles[_path] = true; return new List<ControllerPreset>(); }
         }
 
         public void Save(IEnumerable<ControllerPreset> presets)
@@ -63,8 +63,9 @@ namespace StarLauncher.Services
             var ordered = presets.OrderBy(p => p.Name, StringComparer.CurrentCultureIgnoreCase).ToList();
             var temp = _path + ".tmp";
             File.WriteAllText(temp, _serializer.Serialize(ordered));
-            if (File.Exists(_path)) File.Replace(temp, _path, null);
+            if (File.Exists(_path)) File.Replace(temp, _path, ProfileStore.UnreadableFiles.ContainsKey(_path) ? _path + ".bak" : null);
             else File.Move(temp, _path);
+            ProfileStore.UnreadableFiles.TryRemove(_path, out _);
         }
 
         public string LoadGremlinProfileFolder()

@@ -44,7 +44,7 @@ namespace StarLauncher.Services
             {
                 if (File.Exists(_path)) paths = _serializer.Deserialize<ControllerToolPaths>(File.ReadAllText(_path));
             }
-            catch { paths = null; }
+            catch { paths = null; ProfileStore.UnreadableFiles[_path] = true; }
             paths = paths ?? new ControllerToolPaths();
             paths.VJoyConfigPath = paths.VJoyConfigPath ?? string.Empty;
             paths.HidHideCliPath = paths.HidHideCliPath ?? string.Empty;

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -14,6 +15,8 @@ namespace StarLauncher.Services
         private readonly string _profilesPath;
         private readonly string _preferencesPath;
         private readonly JavaScriptSerializer _serializer = new JavaScriptSerializer();
+        /// <summary>Saved files that existed but could not be read when loaded; the next save keeps each as .bak instead of overwriting it.</summary>
+        internal static readonly ConcurrentDictionary<string, bool> UnreadableFiles = new ConcurrentDictionary<string, bool>(StringComparer.OrdinalIgnoreCase);
 
         public ProfileStore()
         {
@@ -30,7 +33,7 @@ namespace StarLauncher.Services
             {
                 if (File.Exists(_profilesPath)) profiles = _serializer.Deserialize<List<LaunchProfile>>(File.ReadAllText(_profilesPath));
             }
-            catch { profiles = null; }
+            catch { profiles = null; UnreadableFiles[_profilesPath] = true; }
             profiles = (profiles ?? new List<LaunchProfile>()).Where(profile => profile != null).Select(Normalize).ToList();
             if (profiles.Count == 0) profiles.Add(new LaunchProfile { Name = "Default" });
             return profiles;
@@ -120,7 +123,7 @@ namespace StarLauncher.Services
                 if (File.Exists(_preferencesPath))
                     return _serializer.Deserialize<Preferences>(File.ReadAllText(_preferencesPath)) ?? new Preferences();
             }
-            catch { }
+            catch { UnreadableFiles[_preferencesPath] = true; }
             return new Preferences();
         }
 
@@ -136,8 +139,9 @@ namespace StarLauncher.Services
         {
             var temp = path + ".tmp";
             File.WriteAllText(temp, json);
-            if (File.Exists(path)) File.Replace(temp, path, null);
+            if (File.Exists(path)) File.Replace(temp, path, UnreadableFiles.ContainsKey(path) ? path + ".bak" : null);
             else File.Move(temp, path);
+            UnreadableFiles.TryRemove(path, out _);
         }
 
         private sealed class Preferences

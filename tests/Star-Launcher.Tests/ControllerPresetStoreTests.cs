@@ -74,10 +74,18 @@ namespace StarLauncher.Tests
         }
 
         [Fact]
-        public void ADamagedFileLoadsAsNoPresets()
+        public void ADamagedFileLoadsAsNoPresetsAndIsKeptWhenPresetsAreSaved()
         {
-            File.WriteAllText(Path.Combine(AppDataPaths.GetCurrentFolder(), "controller-presets.json"), "{ not json");
-            Assert.Empty(new ControllerPresetStore().Load());
+            var path = Path.Combine(AppDataPaths.GetCurrentFolder(), "controller-presets.json");
+            File.WriteAllText(path, "{ not json");
+            var store = new ControllerPresetStore();
+            var presets = store.Load();
+            Assert.Empty(presets);
+
+            presets.Add(new ControllerPreset { Name = "New" });
+            store.Save(presets);
+            Assert.Equal("{ not json", File.ReadAllText(path + ".bak"));
+            Assert.Equal("New", new ControllerPresetStore().Load().Single().Name);
         }
     }
 }

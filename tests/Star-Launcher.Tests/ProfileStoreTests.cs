@@ -147,10 +147,14 @@ namespace StarLauncher.Tests
         }
 
         [Fact]
-        public void ADamagedProfileFileLoadsAsOneDefaultProfile()
+        public void ADamagedProfileFileLoadsAsOneDefaultProfileAndIsKeptWhenAProfileIsSaved()
         {
-            File.WriteAllText(Path.Combine(AppDataPaths.GetCurrentFolder(), "launch-profiles.json"), "[{\"Name\":");
+            var path = Path.Combine(AppDataPaths.GetCurrentFolder(), "launch-profiles.json");
+            File.WriteAllText(path, "[{\"Name\":");
             Assert.Equal("Default", new ProfileStore().Load().Single().Name);
+
+            new ProfileStore().SaveProfile(new LaunchProfile { Name = "Racing" });
+            Assert.Equal("[{\"Name\":", File.ReadAllText(path + ".bak"));
         }
     }
 }
