@@ -158,7 +158,12 @@ namespace StarLauncher.Services
                     {
                         Invoke(button);
                         updateRequested = true;
+                        manualAttentionDeadline = DateTime.UtcNow.AddSeconds(60);
                         report("Update requested. Waiting for the Star Citizen update confirmation...");
+                    }
+                    else if (!updateConfirmed && DateTime.UtcNow >= manualAttentionDeadline)
+                    {
+                        throw new InvalidOperationException("The Star Citizen update confirmation did not appear after Update was requested. The launcher is ready for user attention.");
                     }
                     else if (updateConfirmed && button.Current.IsEnabled && DateTime.UtcNow >= confirmedAt.AddSeconds(10))
                     {
