@@ -802,7 +802,9 @@ namespace StarLauncher
         {
             CurrentControllerToolPaths(_controllerPresetStore.Load());
             var window = new ControllerUpdatesWindow(_profile) { Owner = this }; window.ShowDialog();
-            LoadValues(); UpdateControllerPathStatus();
+            var controllerTools = _controllerToolPathStore.LoadAndMigrate(_profile, _controllerPresetStore.Load());
+            VJoyPath.Text = controllerTools.VJoyConfigPath; HidHidePath.Text = controllerTools.HidHideClientPath; GremlinPath.Text = controllerTools.GremlinPath;
+            UpdateGremlinInstallations(controllerTools.GremlinPath); UpdateControllerPathStatus();
         }
         private void CapturePlacement_Click(object sender, RoutedEventArgs e)
         {
