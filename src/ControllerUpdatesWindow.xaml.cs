@@ -71,11 +71,13 @@ namespace StarLauncher
                     Log("Downloading " + item.AssetName + " for " + item.Name + "...");
                     var path = await Task.Run(() => _service.Download(item, percent => Dispatcher.BeginInvoke(new Action(() =>
                     {
+                        DownloadProgress.IsIndeterminate = false;
                         DownloadProgress.Value = percent;
                         ProgressText.Text = item.Name + ": " + percent + "% downloaded";
                     }))));
                     var hash = await Task.Run(() => _service.Sha256(path));
                     Log(item.Name + ": " + Path.GetFileName(path) + " downloaded, SHA-256 " + hash + ".");
+                    DownloadProgress.IsIndeterminate = true;
                     ProgressText.Text = "Installing " + item.Name + ". Follow the installer's own prompts.";
                     await Task.Run(() => _service.Install(path));
                     Log(item.Name + " was installed." + (string.IsNullOrWhiteSpace(item.RestartNotice) ? string.Empty : " " + item.RestartNotice + "."));
