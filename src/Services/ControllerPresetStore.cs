@@ -61,11 +61,7 @@ namespace StarLauncher.Services
         public void Save(IEnumerable<ControllerPreset> presets)
         {
             var ordered = presets.OrderBy(p => p.Name, StringComparer.CurrentCultureIgnoreCase).ToList();
-            var temp = _path + ".tmp";
-            File.WriteAllText(temp, _serializer.Serialize(ordered));
-            if (File.Exists(_path)) File.Replace(temp, _path, ProfileStore.UnreadableFiles.ContainsKey(_path) ? _path + ".bak" : null);
-            else File.Move(temp, _path);
-            ProfileStore.UnreadableFiles.TryRemove(_path, out _);
+            ProfileStore.Write(_path, _serializer.Serialize(ordered));
         }
 
         public string LoadGremlinProfileFolder()

@@ -134,7 +134,7 @@ namespace StarLauncher.Services
             Write(_preferencesPath, _serializer.Serialize(preferences));
         }
 
-        /// <summary>Writes through a temporary file and File.Replace, as ControllerPresetStore.Save does.</summary>
+        /// <summary>Writes through a temporary file and File.Replace; a file that could not be read when loaded is kept as .bak.</summary>
         internal static void Write(string path, string json)
         {
             var temp = path + ".tmp";
